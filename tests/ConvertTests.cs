@@ -1,0 +1,98 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+namespace VSS2VCS.Tests
+{
+    public class ConvertTests
+    {
+        /// <summary>
+        /// Joins the converter as MainWindow.Button_Click does and returns its messages.
+        /// </summary>
+        static List<string> Migrate(vssConvert migrator, string vss, string project, string output)
+        {
+            var messages = new List<string>();
+            migrator.StringMessage += (s, e) => messages.Add(((StringMessageEventArgs)e).Message);
+            migrator.WorkingDirectory = output;
+            migrator.VssRepositoryPath = vss;
+            migrator.TargetProject = project;
+            if (!migrator.initCheck(migrator.WorkingDirectory))
+            {
+                Assert.True(migrator.initDirectory(migrator.WorkingDirectory));
+            }
+            migrator.DoMigrate("admin", "");
+            return messages;
+        }
+
+        static string SvnWorkingCopy(VssFolder vss)
+        {
+            string repo = Path.Combine(vss.Root, "repo");
+            string wc = Path.Combine(vss.Root, "wc");
+            VssFolder.Run("svnadmin", "create " + repo, vss.Root);
+            VssFolder.Run("svn", "checkout file://" + repo + " " + wc, vss.Root);
+            return wc;
+        }
+
+        [Fact]
+        public void SvnCommitsEachRunOfChangesInDateOrder()
+        {
+            var vss = new VssFolder()
+                .Add("$/proj/a.txt", 1, "2020/01/01 10:00", "alice", "first", "a1")
+                .Add("$/proj/sub/b.txt", 1, "2020/01/01 10:01", "alice", "first", "b1")
+                .Add("$/proj/proj.vssscc", 1, "2020/01/01 10:02", "alice", "first", "scc")
+                .Add("$/proj/a.txt", 2, "2020/01/02 09:00", "bob", "second", "a2");
+            string wc = SvnWorkingCopy(vss);
+
+            List<string> messages = Migrate(new Vss2Svn(), vss.Vss, "$/proj", wc);
+
+            Assert.Equal("変換完了", messages.Last());
+            XDocument log = XDocument.Parse(VssFolder.Run("svn", "log --xml -r 1:HEAD file://" + Path.Combine(vss.Root, "repo"), wc));
+            Assert.Equal(new[] { "alice:first", "bob:second" },
+                log.Descendants("logentry").Select(x => x.Element("author").Value + ":" + x.Element("msg").Value));
+            string files = VssFolder.Run("svn", "list -R file://" + Path.Combine(vss.Root, "repo"), wc);
+            Assert.Equal(new[] { "a.txt", "sub/", "sub/b.txt" }, files.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries));
+            Assert.Equal("a2", File.ReadAllText(Path.Combine(wc, "a.txt")));
+        }
+
+        [Fact]
+        public void DoMigrateStopsWithItsMessage()
+        {
+            var vss = new VssFolder();
+            string wc = SvnWorkingCopy(vss);
+
+            Assert.Equal("VSSリポジトリフォルダが指定されていません 処理を停止します", Migrate(new Vss2Svn(), "", "$/proj", wc).Last());
+            Assert.StartsWith("VSS接続 失敗:", Migrate(new Vss2Svn(), vss.Root, "$/proj", wc).Last());
+        }
+
+        [Fact]
+        public void GetProjectsListsTheTargetAndItsChildren()
+        {
+            var vss = new VssFolder()
+                .Add("$/proj/a.txt", 1, "2020/01/01 10:00", "alice", "first", "a1")
+                .Add("$/proj/sub/deep/b.txt", 1, "2020/01/01 10:00", "alice", "first", "b1")
+                .Add("$/other/c.txt", 1, "2020/01/01 10:00", "alice", "first", "c1");
+            var migrator = new vssConvert { VssRepositoryPath = vss.Vss, TargetProject = "$/proj", WorkingDirectory = vss.Root };
+
+            Assert.Equal(new[] { "$/proj", "$/proj/a.txt", "$/proj/sub" }, migrator.GetProjects("admin", ""));
+            migrator.VssRepositoryPath = vss.Root;
+            Assert.Empty(migrator.GetProjects("admin", ""));
+        }
+
+        [Fact]
+        public void LoadSettingReadsWhatSaveSettingWrote()
+        {
+            var saved = new Setting();
+            saved.RepositoryHistory.AddRange(new[] { @"C:\vss", @"C:\vss2" });
+            saved.OutputHistory.Add(@"C:\out");
+            Assert.True(saved.SaveSetting(saved));
+
+            var loaded = new Setting();
+            Assert.True(loaded.LoadSetting(ref loaded));
+
+            Assert.Equal(saved.RepositoryHistory, loaded.RepositoryHistory);
+            Assert.Equal(saved.OutputHistory, loaded.OutputHistory);
+        }
+    }
+}
