@@ -181,7 +181,7 @@ namespace VSS2VCS
                 ProgresMessage(this, new ProgressMessageEventArgs()
                 {
                      Percentage = (100.0 * i) / (records.Count ),
-                     Message = string.Format("{1} / {0}", i,records.Count)
+                     Message = string.Format("{0} / {1}", i,records.Count)
                 });
 
 

@@ -44,8 +44,11 @@ namespace VSS2VCS.Tests
                 .Add("$/proj/proj.vssscc", 1, "2020/01/01 10:02", "alice", "first", "scc")
                 .Add("$/proj/a.txt", 2, "2020/01/02 09:00", "bob", "second", "a2");
             string wc = SvnWorkingCopy(vss);
+            var migrator = new Vss2Svn();
+            var progress = new List<ProgressMessageEventArgs>();
+            migrator.ProgresMessage += (s, e) => progress.Add((ProgressMessageEventArgs)e);
 
-            List<string> messages = Migrate(new Vss2Svn(), vss.Vss, "$/proj", wc);
+            List<string> messages = Migrate(migrator, vss.Vss, "$/proj", wc);
 
             Assert.Equal("変換完了", messages.Last());
             XDocument log = XDocument.Parse(VssFolder.Run("svn", "log --xml -r 1:HEAD file://" + Path.Combine(vss.Root, "repo"), wc));
@@ -54,6 +57,10 @@ namespace VSS2VCS.Tests
             string files = VssFolder.Run("svn", "list -R file://" + Path.Combine(vss.Root, "repo"), wc);
             Assert.Equal(new[] { "a.txt", "sub/", "sub/b.txt" }, files.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries));
             Assert.Equal("a2", File.ReadAllText(Path.Combine(wc, "a.txt")));
+
+            // done before total, then N / N at 100 percent
+            Assert.Equal(new[] { "0 / 4", "1 / 4", "2 / 4", "3 / 4", "4 / 4" }, progress.Select(x => x.Message));
+            Assert.Equal(100, progress.Last().Percentage);
         }
 
         [Fact]
