@@ -388,7 +388,7 @@ namespace VSS2VCS
             try
             {
                 // Appends, so calling this twice duplicates the lines.
-                using (var sw = new StreamWriter(Path.Combine(path,".hgignore"), true, Encoding.Default))
+                using (var sw = new StreamWriter(Path.Combine(path,".hgignore"), true, new UTF8Encoding(false)))
                 {
                     sw.WriteLine("syntax: glob");
                     sw.WriteLine("*scc");

@@ -64,6 +64,29 @@ namespace VSS2VCS.Tests
         }
 
         [Fact]
+        public void HgCommitsEachRunAndTagsTheChangeBeforeALabel()
+        {
+            var vss = new VssFolder()
+                .Add("$/proj/a.txt", 1, "2020/01/01 10:00", "alice", "first", "a1")
+                .Add("$/proj/b.txt", 1, "2020/01/01 10:05", "alice", "first", "b1")
+                .Add("$/proj/proj.vssscc", 1, "2020/01/01 10:06", "alice", "first", "scc")
+                .Add("$/proj/a.txt", 2, "2020/01/02 09:00", "bob", "say \"hi\"", "a2")
+                .Add("$/proj/a.txt", 3, "2020/01/02 09:30", "bob", "", null, "REL1", "release")
+                .Add("$/proj/b.txt", 2, "2020/01/03 08:00", "alice", "third", "b2");
+            string output = Path.Combine(vss.Root, "hg");
+
+            List<string> messages = Migrate(new Vss2Hg(), vss.Vss, "$/proj", output);
+
+            Assert.Equal("変換完了", messages.Last());
+            string log = VssFolder.Run("hg", "log -r 0:2 --template \"{author}|{desc}|{date|isodate}\\n\"", output);
+            Assert.Equal(new[] { "alice|first|2020-01-01 00:00", "bob|say \"hi\"|2020-01-02 00:00", "alice|third|2020-01-03 00:00" },
+                log.Split('\n').Where(x => x != "").Select(x => x.Substring(0, x.LastIndexOf(' '))));
+            Assert.Equal("1", VssFolder.Run("hg", "log -r REL1 --template {rev}", output));
+            string files = VssFolder.Run("hg", "files -r 2", output);
+            Assert.Equal(new[] { ".hgignore", "a.txt", "b.txt" }, files.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        [Fact]
         public void DoMigrateStopsWithItsMessage()
         {
             var vss = new VssFolder();
