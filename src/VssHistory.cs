@@ -222,8 +222,9 @@ namespace VSS2VCS
         public string getLocalName(string spec)
         {
             // Replace swaps every occurrence of TargetProject, not only the prefix; with
-            // TargetProject "$/p" and WorkingDirectory "C:\w", "$/p/a/b.c" becomes "C:\w\a\b.c".
-            string rpath = spec.Replace(TargetProject, WorkingDirectory);
+            // TargetProject "$/p" and WorkingDirectory "C:\w", "$/p/a/b.c" becomes "C:\w\a\b.c",
+            // and with "$/" the trailing separator is kept, so "$/p/a.c" becomes "C:\w\p\a.c".
+            string rpath = spec.Replace(TargetProject, WorkingDirectory + (TargetProject.EndsWith("/") ? "/" : ""));
             rpath = rpath.Replace("/", "\\");
 
             return rpath;

@@ -87,6 +87,17 @@ namespace VSS2VCS.Tests
         }
 
         [Fact]
+        public void EmptyProjectPathConvertsIntoTheOutputFolder()
+        {
+            var vss = new VssFolder().Add("$/proj/a.txt", 1, "2020/01/01 10:00", "alice", "first", "a1");
+            string output = Path.Combine(vss.Root, "hg");
+
+            Migrate(new Vss2Hg(), vss.Vss, "", output);
+
+            Assert.Equal("a1", File.ReadAllText(Path.Combine(output, "proj", "a.txt")));
+        }
+
+        [Fact]
         public void DoMigrateStopsWithItsMessage()
         {
             var vss = new VssFolder();
