@@ -73,17 +73,24 @@ namespace VSS2VCS
                 return;
             }
 
-            StringMessage(this, new StringMessageEventArgs("VSS情報取得開始"));
-            history.loadItems(null);
-            StringMessage(this, new StringMessageEventArgs("VSS情報取得完了"));
+            // The history database is open from here on and is closed even when a step throws.
+            try
+            {
+                StringMessage(this, new StringMessageEventArgs("VSS情報取得開始"));
+                history.loadItems(null);
+                StringMessage(this, new StringMessageEventArgs("VSS情報取得完了"));
 
-            history.BuildHistory();
+                history.BuildHistory();
 
-            // The VCS commands run with no path, so the output folder must be the current
-            // directory before import.
-            Environment.CurrentDirectory = WorkingDirectory;
-            import();
-            history.Dispose();
+                // The VCS commands run with no path, so the output folder must be the current
+                // directory before import.
+                Environment.CurrentDirectory = WorkingDirectory;
+                import();
+            }
+            finally
+            {
+                history.Dispose();
+            }
         }
         /// <summary>
         /// Unlike DoMigrate, an empty output folder falls back to the current directory instead of
@@ -130,6 +137,8 @@ namespace VSS2VCS
             string latestuser = "";
             string latesttime = "";
             string latestcomment = "";
+            // True while fetched files wait in the open group; a commit clears it.
+            bool pending = false;
 
             string date = "";
             string time = "";
@@ -166,14 +175,14 @@ namespace VSS2VCS
 
                 // A change in date, user or comment closes the group gathered so far before this
                 // row's file is fetched, so it lands in the next commit.
-                if (latestdate!="")
+                if (latestdate!="" && pending)
                 {
                     // Times are not compared; two changes on the same day by the same user with
                     // the same comment become one commit.
                     if (date != latestdate || user != latestuser || comment!=latestcomment){
                         commitId = Commit(latestdate, latesttime, latestuser, latestcomment);
                         revInfo.Add(new RevInfo { Data = latestdate, User = latestuser ,RevHash = commitId});
-
+                        pending = false;
                     }
                 }
 
@@ -206,10 +215,11 @@ namespace VSS2VCS
                 latesttime = time;
                 latestuser = user;
                 latestcomment = comment;
+                pending = true;
             }
 
             // Commits the last open group, which the loop never closes.
-            if (latestdate != "")
+            if (latestdate != "" && pending)
             {
                 commitId =  Commit(latestdate, latesttime, latestuser, latestcomment);
                 revInfo.Add(new RevInfo { Data = latestdate, User = latestuser ,RevHash = commitId});
@@ -347,15 +357,17 @@ namespace VSS2VCS
                 logger.Error(excep);
                 throw;
             }
-            // Reading stdout fully before stderr can block if hg fills the stderr pipe first.
+            // stderr is read in the background, so hg cannot block on a full stderr pipe.
+            var errorRead = p.StandardError.ReadToEndAsync();
             string results = p.StandardOutput.ReadToEnd();
-            string errorM = p.StandardError.ReadToEnd();
+            string errorM = errorRead.Result;
 
 
             //プロセス終了まで待機する
             //WaitForExitはReadToEndの後である必要がある
             //(親プロセス、子プロセスでブロック防止のため)
             p.WaitForExit();
+            p.Dispose();
 
             logger.Info("result: " + results + errorM);
             return results;
@@ -441,12 +453,15 @@ namespace VSS2VCS
             p.StartInfo.CreateNoWindow = true;
             p.Start();
 
+            // stderr is read in the background, so svn cannot block on a full stderr pipe.
+            var errorRead = p.StandardError.ReadToEndAsync();
             string results = p.StandardOutput.ReadToEnd();
-            string errorM = p.StandardError.ReadToEnd();
+            string errorM = errorRead.Result;
             //プロセス終了まで待機する
             //WaitForExitはReadToEndの後である必要がある
             //(親プロセス、子プロセスでブロック防止のため)
             p.WaitForExit();
+            p.Dispose();
 
             logger.Info("result: " + results + errorM);
             return results;

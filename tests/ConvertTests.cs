@@ -69,9 +69,10 @@ namespace VSS2VCS.Tests
             var vss = new VssFolder()
                 .Add("$/proj/a.txt", 1, "2020/01/01 10:00", "alice", "first", "a1")
                 .Add("$/proj/b.txt", 1, "2020/01/01 10:05", "alice", "first", "b1")
-                .Add("$/proj/proj.vssscc", 1, "2020/01/01 10:06", "alice", "first", "scc")
                 .Add("$/proj/a.txt", 2, "2020/01/02 09:00", "bob", "say \"hi\"", "a2")
                 .Add("$/proj/a.txt", 3, "2020/01/02 09:30", "bob", "", null, "REL1", "release")
+                // a skipped binding file that starts the next group must not commit bob's change twice
+                .Add("$/proj/proj.vssscc", 1, "2020/01/03 07:00", "alice", "third", "scc")
                 .Add("$/proj/b.txt", 2, "2020/01/03 08:00", "alice", "third", "b2");
             string output = Path.Combine(vss.Root, "hg");
 
