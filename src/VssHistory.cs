@@ -185,7 +185,7 @@ namespace VSS2VCS
                 // below by number.
                 foreach (IVSSVersion version in item.Versions[0])
                 {
-                    versions.Add((IVSSVersion)version);
+                    versions.Add(version);
                 }
 
                 // バージョン一致を引っ張て来る

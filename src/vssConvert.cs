@@ -66,7 +66,7 @@ namespace VSS2VCS
             history.WorkingDirectory = WorkingDirectory;
             // Forwards history messages with this converter as sender; each call to DoMigrate adds
             // another handler, so repeated runs repeat messages.
-            history.StringMessage += delegate(object s, EventArgs e) { StringMessage(this, e); ; };
+            history.StringMessage += delegate(object s, EventArgs e) { StringMessage(this, e); };
 
             if (!history.init(instr_VSSID,instr_VSSPW))
             {
@@ -161,7 +161,6 @@ namespace VSS2VCS
                 version = int.Parse(row["version"].ToString());
                 user = row["user"].ToString();
                 comment = row["comment"].ToString();
-                var labelversion = int.Parse(row["gcount"].ToString());
 
                 // A label is tied to the previous kept change, not to this row; a label seen
                 // before any change gets an empty date and later matches no revision.
@@ -307,7 +306,7 @@ namespace VSS2VCS
         protected override string Commit(string date, string time, string user, string comment)
         {
             string cmd = "add ";
-            doCmd(string.Format(cmd));
+            doCmd(cmd);
 
             var datetime = DateTime.Parse(date+" "+ time);
             // Only the date is passed, so every commit's time is midnight; an empty comment
@@ -428,7 +427,7 @@ namespace VSS2VCS
         protected override string Commit(string date, string time, string user, string comment)
         {
             string cmd = "add . --force ";
-            doCmd(string.Format(cmd));
+            doCmd(cmd);
 
             cmd = "commit . -m \"{0}\" --username \"{1}\" ";
             doCmd(string.Format(cmd, EscapeArg(comment), EscapeArg(user)));
