@@ -20,7 +20,7 @@ namespace VSS2VCS
         /// Serializes the given instance, not this one, and overwrites the file; returns false if
         /// serialization throws, but a failure opening the file still throws.
         /// </summary>
-        public bool SaveSetting(Setting instr_instansName)
+        public bool SaveSetting(Setting inins_setting)
         {
             var serializer =
               new System.Xml.Serialization.XmlSerializer(typeof(Setting));
@@ -29,7 +29,7 @@ namespace VSS2VCS
             try
             {
 
-                serializer.Serialize(fileStream, instr_instansName);
+                serializer.Serialize(fileStream, inins_setting);
             }
             catch (Exception )
             {

@@ -62,11 +62,11 @@ namespace VSS2VCS
             items = new List<IVSSItem>();
             string directorypath = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
             directorypath = directorypath.Remove(directorypath.LastIndexOf("/") + 1).Replace("file:///", "");
-            string[] VssRepositoryPath_List = WorkingDirectory.Split(new string[] { "\\" }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] WorkingDirectory_List = WorkingDirectory.Split(new string[] { "\\" }, System.StringSplitOptions.RemoveEmptyEntries);
             // The database is named after the last folder of the working directory, so two outputs
             // ending in the same folder name share one database file; a WorkingDirectory with no
             // segments makes Last throw.
-            string projectName = VssRepositoryPath_List.Last();
+            string projectName = WorkingDirectory_List.Last();
 
             // dbを開く
             DB.Open(Path.Combine(directorypath, projectName + "_vsshistory.db"));
@@ -126,7 +126,7 @@ namespace VSS2VCS
         }
 
         /// <summary>
-        /// 各pin付リビジョンの履歴をログ出力して、sqliteにatudit_tableを作成する
+        /// 各pin付リビジョンの履歴をログ出力して、sqliteのhistoryテーブルに登録する
         /// </summary>
         public void BuildHistory()
         {
