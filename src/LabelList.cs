@@ -12,7 +12,7 @@ namespace VSS2VCS
             get { return _label; }
             private set { _label = value; }
         }
-        public bool AddLabel(string label,string labelcomment,string data,string user)
+        public bool AddLabel(string label,string labelcomment,string date,string user)
         {
             if (label == "")
             {
@@ -27,7 +27,7 @@ namespace VSS2VCS
             }
             else
             {
-                _label.Add(new VSSLabel{LabelName = label, LabelComment = labelcomment, Data = data, User =user});
+                _label.Add(new VSSLabel{LabelName = label, LabelComment = labelcomment, Date = date, User =user});
             }
             return true;
         }

@@ -173,7 +173,7 @@ namespace VSS2VCS
             // Migration events are raised from the background task, so every UI update is
             // marshalled with Dispatcher.Invoke; it blocks the worker until the UI thread handles
             // the update.
-            migrator.ProgresMessage += ((_s, _e) => { this.Dispatcher.Invoke(
+            migrator.ProgressMessage += ((_s, _e) => { this.Dispatcher.Invoke(
                                     new Action(() =>
                                     {
                                         progressbar_exec.Value = ((ProgressMessageEventArgs)_e).Percentage;
@@ -290,7 +290,7 @@ namespace VSS2VCS
 
             // 変換前の初期化
             vssConvert migrator = new vssConvert();
-            migrator.ProgresMessage += ((_s, _e) => { });
+            migrator.ProgressMessage += ((_s, _e) => { });
             migrator.StringMessage += ((_s, _e) => { });
             migrator.WorkingDirectory = combobox_VcsRepositoryPath.Text;
             migrator.VssRepositoryPath = combobox_VssRepository.Text;

@@ -22,7 +22,7 @@ namespace VSS2VCS
         /// Logger
         /// </summary>
         static readonly ILog logger = LogPool.GetLogger("vssConvert");
-        public event EventHandler ProgresMessage;
+        public event EventHandler ProgressMessage;
         public event EventHandler StringMessage;
         protected VssHistory history;
 
@@ -34,7 +34,7 @@ namespace VSS2VCS
         {
             history = new VssHistory();
             // Empty handlers let the events be raised without a null check.
-            ProgresMessage += delegate(object s, EventArgs e) { };
+            ProgressMessage += delegate(object s, EventArgs e) { };
             StringMessage += delegate(object s, EventArgs e) { };
         }
 
@@ -180,13 +180,13 @@ namespace VSS2VCS
                     // the same comment become one commit.
                     if (date != latestdate || user != latestuser || comment!=latestcomment){
                         commitId = Commit(latestdate, latesttime, latestuser, latestcomment);
-                        revInfo.Add(new RevInfo { Data = latestdate, User = latestuser ,RevHash = commitId});
+                        revInfo.Add(new RevInfo { Date = latestdate, User = latestuser ,RevHash = commitId});
                         pending = false;
                     }
                 }
 
 
-                ProgresMessage(this, new ProgressMessageEventArgs()
+                ProgressMessage(this, new ProgressMessageEventArgs()
                 {
                      Percentage = (100.0 * i) / (records.Count ),
                      Message = string.Format("{0} / {1}", i,records.Count)
@@ -221,7 +221,7 @@ namespace VSS2VCS
             if (latestdate != "" && pending)
             {
                 commitId =  Commit(latestdate, latesttime, latestuser, latestcomment);
-                revInfo.Add(new RevInfo { Data = latestdate, User = latestuser ,RevHash = commitId});
+                revInfo.Add(new RevInfo { Date = latestdate, User = latestuser ,RevHash = commitId});
             }
 
             
@@ -233,7 +233,7 @@ namespace VSS2VCS
                 {
                     // Single throws when no commit or several commits share the label's date and
                     // user, so the tag is skipped and reported.
-                    revision = revInfo.Single(x => x.User == item.User && x.Data == item.Data);
+                    revision = revInfo.Single(x => x.User == item.User && x.Date == item.Date);
                     AddLabel(item.LabelName, item.LabelComment, item.User, revision.RevHash);
                 }
                 catch (Exception excep)
@@ -244,7 +244,7 @@ namespace VSS2VCS
                 }
             }
 
-            ProgresMessage(this, new ProgressMessageEventArgs()
+            ProgressMessage(this, new ProgressMessageEventArgs()
             {
                 Percentage = 100,
                 Message = string.Format("{0} / {0}", records.Count)

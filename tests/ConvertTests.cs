@@ -46,7 +46,7 @@ namespace VSS2VCS.Tests
             string wc = SvnWorkingCopy(vss);
             var migrator = new Vss2Svn();
             var progress = new List<ProgressMessageEventArgs>();
-            migrator.ProgresMessage += (s, e) => progress.Add((ProgressMessageEventArgs)e);
+            migrator.ProgressMessage += (s, e) => progress.Add((ProgressMessageEventArgs)e);
 
             List<string> messages = Migrate(migrator, vss.Vss, "$/proj", wc);
 
